@@ -46,3 +46,16 @@ public sealed class UpdatePackage
     [JsonIgnore]
     public Uri? ResolvedUri { get; set; }
 }
+
+public sealed class UpdateComponent
+{
+    public string Product { get; set; } = string.Empty;
+    public string Version { get; set; } = string.Empty;
+    public string Runtime { get; set; } = string.Empty;
+    public string Url { get; set; } = string.Empty;
+    public string Sha256 { get; set; } = string.Empty;
+    public string InstallOwner { get; set; } = string.Empty;
+
+    [JsonIgnore]
+    public Uri? ResolvedUri { get; set; }
+}
