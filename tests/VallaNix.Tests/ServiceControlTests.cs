@@ -8,7 +8,8 @@ public class ServiceControlTests
     [Fact]
     public async Task ServiceIsInstalledEnabledStartedAndStopped()
     {
-        var directory = NewDirectory();
+        var directory = Path.Combine(NewDirectory(), "Garrobex Engine");
+        Directory.CreateDirectory(directory);
         var executable = Path.Combine(directory, "GarrobexEngineV2");
         File.WriteAllText(executable, Runnable);
         File.SetUnixFileMode(executable, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
@@ -17,7 +18,7 @@ public class ServiceControlTests
         try
         {
             await serviceControl.EnsureInstalledAsync(serviceName, executable, "Garrobex Engine", CancellationToken.None);
-            Assert.Contains($"ExecStart={executable}", File.ReadAllText($"/etc/systemd/system/{serviceName}.service"));
+            Assert.Contains($"ExecStart=\"{executable}\"", File.ReadAllText($"/etc/systemd/system/{serviceName}.service"));
             Assert.True(File.Exists($"/var/lib/systemctl-stub/{serviceName}.enabled"));
             Assert.True(await serviceControl.ExistsAsync(serviceName, CancellationToken.None));
 

@@ -169,7 +169,7 @@ Wants=network-online.target
 [Service]
 Type=simple
 WorkingDirectory={workingDirectory}
-ExecStart={executablePath}
+ExecStart=""{executablePath}""
 Restart=always
 RestartSec=10
 Environment=DOTNET_ENVIRONMENT=Production
@@ -256,7 +256,7 @@ WantedBy=multi-user.target".ReplaceLineEndings("\n");
 
     private static string QuotePath(string path)
     {
-        return QuoteArgument(path);
+        return QuoteArgument($"\"{path}\"");
     }
 
     private static string QuoteArgument(string value)
