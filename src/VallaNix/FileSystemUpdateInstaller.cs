@@ -82,6 +82,7 @@ public sealed class FileSystemUpdateInstaller
 
         IReadOnlyList<ComponentUpdate> originalComponents = [];
         IReadOnlyList<string> stoppedServices = [];
+        var componentsToRestore = new List<ComponentUpdate>();
 
         try
         {
@@ -111,7 +112,7 @@ public sealed class FileSystemUpdateInstaller
 
             foreach (var component in components)
             {
-                await InstallComponentPayloadAsync(component, preservePath, backupPath, cancellationToken);
+                await InstallComponentPayloadAsync(component, preservePath, backupPath, componentsToRestore, cancellationToken);
             }
 
             WriteInstalledVersion(manifest);
@@ -126,16 +127,19 @@ public sealed class FileSystemUpdateInstaller
             {
                 _logger.LogError("Novo runtime Garrobex nao iniciou. Restaurando backup {BackupPath}.", backupPath);
                 await SendCycleTelemetryAsync("update_cycle_failed", "error", "service_start", components, "Novo runtime Garrobex nao iniciou. Restaurando backup.", cancellationToken, ex);
+                await _serviceControl.StopAsync(StopOrder(components), CancellationToken.None);
                 foreach (var component in components)
                 {
                     RestoreBackup(component, Path.Combine(backupPath, component.Name));
                 }
+                componentsToRestore.Clear();
                 await TryStartStoppedServicesAsync(stoppedServices, stopOutcome.OriginalComponents, "rollback_service_start", ex, cancellationToken);
                 throw;
             }
         }
         catch (Exception ex)
         {
+            TryRestoreBackups(componentsToRestore, backupPath);
             await TryStartStoppedServicesAsync(stoppedServices, originalComponents, "install_recovery", ex, CancellationToken.None);
             await _telemetry.SendAsync(
                 "update_cycle_failed",
@@ -256,6 +260,7 @@ public sealed class FileSystemUpdateInstaller
 
         IReadOnlyList<ComponentUpdate> originalComponents = [];
         IReadOnlyList<string> stoppedServices = [];
+        var componentsToRestore = new List<ComponentUpdate>();
 
         try
         {
@@ -290,7 +295,7 @@ public sealed class FileSystemUpdateInstaller
 
             foreach (var component in components)
             {
-                await InstallComponentPayloadAsync(component, preservePath, backupPath, cancellationToken);
+                await InstallComponentPayloadAsync(component, preservePath, backupPath, componentsToRestore, cancellationToken);
             }
 
             WriteInstalledComponentVersions(components, manifest);
@@ -305,16 +310,19 @@ public sealed class FileSystemUpdateInstaller
             {
                 _logger.LogError("Novo runtime Garrobex nao iniciou. Restaurando backup {BackupPath}.", backupPath);
                 await SendCycleTelemetryAsync("update_cycle_failed", "error", "service_start", components, "Novo runtime Garrobex nao iniciou. Restaurando backup.", cancellationToken, ex);
+                await _serviceControl.StopAsync(StopOrder(components), CancellationToken.None);
                 foreach (var component in components)
                 {
                     RestoreBackup(component, Path.Combine(backupPath, component.Name));
                 }
+                componentsToRestore.Clear();
                 await TryStartStoppedServicesAsync(stoppedServices, stopOutcome.OriginalComponents, "rollback_service_start", ex, cancellationToken);
                 throw;
             }
         }
         catch (Exception ex)
         {
+            TryRestoreBackups(componentsToRestore, backupPath);
             await TryStartStoppedServicesAsync(stoppedServices, originalComponents, "install_recovery", ex, CancellationToken.None);
             await _telemetry.SendAsync(
                 "update_cycle_failed",
@@ -593,7 +601,7 @@ public sealed class FileSystemUpdateInstaller
         }
     }
 
-    private async Task InstallComponentPayloadAsync(ComponentUpdate component, string preserveRoot, string backupRoot, CancellationToken cancellationToken)
+    private async Task InstallComponentPayloadAsync(ComponentUpdate component, string preserveRoot, string backupRoot, ICollection<ComponentUpdate> componentsToRestore, CancellationToken cancellationToken)
     {
         try
         {
@@ -610,6 +618,7 @@ public sealed class FileSystemUpdateInstaller
             PreserveLocalFiles(component, Path.Combine(preserveRoot, component.Name));
             BackupCurrentInstall(component, Path.Combine(backupRoot, component.Name));
             TerminateProcessesUsingInstallDir(component);
+            componentsToRestore.Add(component);
             await ReplaceInstallFilesAsync(component, cancellationToken);
             RestoreLocalFiles(component, Path.Combine(preserveRoot, component.Name));
             await ApplyPostInstallActionsAsync(component, cancellationToken);
@@ -984,6 +993,21 @@ public sealed class FileSystemUpdateInstaller
         }
 
         CopyDirectory(backupPath, component.InstallDir, overwrite: true);
+    }
+
+    private void TryRestoreBackups(IEnumerable<ComponentUpdate> components, string backupPath)
+    {
+        foreach (var component in components)
+        {
+            try
+            {
+                RestoreBackup(component, Path.Combine(backupPath, component.Name));
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Falha ao restaurar backup de {Product} em {InstallDir}.", component.Product, component.InstallDir);
+            }
+        }
     }
 
     private void WriteInstalledVersion(UpdateManifest manifest)

@@ -31,7 +31,7 @@ public class InstallerTests
     }
 
     [Fact]
-    public async Task PayloadWithoutItsExecutableLeavesTheInstallAsItWas()
+    public async Task PayloadWithoutItsExecutableOrAFailedReplaceLeavesTheInstallAsItWas()
     {
         var root = NewDirectory();
         var options = NewOptions(root);
@@ -43,6 +43,13 @@ public class InstallerTests
 
         Assert.Equal(["GarrobexEngineV2"], Directory.EnumerateFiles(options.InstallDir).Select(Path.GetFileName));
         Assert.Equal("engine 1", File.ReadAllText(Path.Combine(options.InstallDir, "GarrobexEngineV2")));
+
+        // The kept file "config" is a folder in the new payload: the copy fails after the old files are gone.
+        options.PreserveFiles = ["config"];
+        File.WriteAllText(Path.Combine(options.InstallDir, "config"), "local");
+        var reshaped = WriteZip(Path.Combine(root, "reshaped.zip"), ("app/engine/GarrobexEngineV2", "engine 2"), ("app/engine/config/app.json", "{}"));
+        await Assert.ThrowsAnyAsync<IOException>(() => NewInstaller(options).InstallAsync(reshaped, Version2, CancellationToken.None));
+        Assert.Equal("engine 1", File.ReadAllText(Path.Combine(options.InstallDir, "GarrobexEngineV2")));
     }
 
     [Fact]
@@ -50,7 +57,7 @@ public class InstallerTests
     {
         var root = NewDirectory();
         var options = NewOptions(root);
-        options.Components = [new ManagedComponentOptions { Product = "Agent", InstallDir = Path.Combine(root, "agent"), ExpectedExecutable = "agentd", PayloadSubdirectory = "bin/agent" }];
+        options.Components = [new ManagedComponentOptions { Product = "Agent", InstallDir = Path.Combine(root, "agent"), ExpectedExecutable = "agentd", PayloadSubdirectory = "bin/agent", PreserveFiles = ["config"] }];
         var agent = new UpdateComponent { Product = "Agent", Version = "3.1.0" };
         var package = WriteZip(Path.Combine(root, "agent.zip"), ("bin/agent/agentd", "agent 3.1"));
 
@@ -58,33 +65,53 @@ public class InstallerTests
 
         Assert.Equal("agent 3.1", File.ReadAllText(Path.Combine(root, "agent", "agentd")));
         Assert.Equal("3.1.0", File.ReadAllText(Path.Combine(root, "agent", "version.txt")));
+        File.WriteAllText(Path.Combine(root, "agent", "config"), "local");
+        var reshaped = WriteZip(Path.Combine(root, "reshaped.zip"), ("bin/agent/agentd", "agent 3.2"), ("bin/agent/config/app.json", "{}"));
+        await Assert.ThrowsAnyAsync<IOException>(() => NewInstaller(options).InstallComponentsAsync([new(agent, reshaped)], Version2, CancellationToken.None));
+        Assert.Equal("agent 3.1", File.ReadAllText(Path.Combine(root, "agent", "agentd")));
         var unknown = new UpdateComponent { Product = "Unknown", Version = "1.0.0" };
         await Assert.ThrowsAsync<InvalidOperationException>(() => NewInstaller(options).InstallComponentsAsync([new(unknown, package)], Version2, CancellationToken.None));
     }
 
     [Fact]
-    public async Task EngineThatCannotStartRollsBackToThePreviousFiles()
+    public async Task EngineThatCannotStartRollsBackToThePreviousFilesAndRestartsCoreFromThem()
     {
         var root = NewDirectory();
         var options = NewOptions(root);
         options.ServiceName = "VallaNixTest" + Guid.NewGuid().ToString("N")[..8];
+        options.CoreServiceName = "VallaNixTest" + Guid.NewGuid().ToString("N")[..8];
         var installer = NewInstaller(options);
+        var coreV2 = Runnable + "# 2\n";
         try
         {
-            await installer.InstallAsync(WriteZip(Path.Combine(root, "v1.zip"), ("GarrobexEngineV2", Runnable)), new UpdateManifest { Version = "1.0.0" }, CancellationToken.None);
+            await installer.InstallAsync(WriteZip(Path.Combine(root, "v1.zip"), ("app/engine/GarrobexEngineV2", Runnable), ("app/core/Core.Api", Runnable)), new UpdateManifest { Version = "1.0.0" }, CancellationToken.None);
             var firstPid = WaitForPid(options.InstallDir);
+            WaitForPid(options.CoreInstallDir);
 
-            var broken = WriteZip(Path.Combine(root, "v2.zip"), ("GarrobexEngineV2", "not a program"));
+            // Core (started first) comes up on the new files; the engine does not.
+            var broken = WriteZip(Path.Combine(root, "v2.zip"), ("app/engine/GarrobexEngineV2", "not a program"), ("app/core/Core.Api", coreV2));
             await Assert.ThrowsAsync<InvalidOperationException>(() => installer.InstallAsync(broken, Version2, CancellationToken.None));
 
             Assert.Equal(Runnable, File.ReadAllText(Path.Combine(options.InstallDir, "GarrobexEngineV2")));
             Assert.Equal("1.0.0", installer.ReadCurrentVersion());
             Assert.False(IsRunning(firstPid));
             Assert.True(IsRunning(WaitForPid(options.InstallDir)));
+            Assert.True(IsRunning(WaitForPid(options.CoreInstallDir)));
+
+            var engine = new UpdateComponent { Product = "GarrobexEngineV2", Version = "2.0.0" };
+            var core = new UpdateComponent { Product = "Core", Version = "2.0.0" };
+            await Assert.ThrowsAsync<InvalidOperationException>(() => installer.InstallComponentsAsync(
+                [new(engine, WriteZip(Path.Combine(root, "engine.zip"), ("GarrobexEngineV2", "not a program"))), new(core, WriteZip(Path.Combine(root, "core.zip"), ("Core.Api", coreV2)))],
+                Version2,
+                CancellationToken.None));
+            Assert.Equal(Runnable, File.ReadAllText(Path.Combine(options.CoreInstallDir, "Core.Api")));
+            Assert.True(IsRunning(WaitForPid(options.CoreInstallDir)));
         }
         finally
         {
-            await RemoveServiceAsync(new ServiceControl(options, NullLogger<ServiceControl>.Instance), options.ServiceName);
+            var serviceControl = new ServiceControl(options, NullLogger<ServiceControl>.Instance);
+            await RemoveServiceAsync(serviceControl, options.ServiceName);
+            await RemoveServiceAsync(serviceControl, options.CoreServiceName);
         }
     }
 
