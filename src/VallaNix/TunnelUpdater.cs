@@ -32,7 +32,7 @@ public sealed class TunnelUpdater(ServiceControl services, ILogger<TunnelUpdater
     [DllImport("kernel32.dll")]
     static extern bool GetNamedPipeServerProcessId(SafePipeHandle pipe, out uint processId);
     [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
-    static extern IntPtr OpenSCManager(string machine, string database, uint access);
+    static extern IntPtr OpenSCManager(string? machine, string? database, uint access);
     [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
     static extern IntPtr OpenService(IntPtr manager, string name, uint access);
     [DllImport("advapi32.dll")]
