@@ -120,7 +120,7 @@ public sealed class TunnelUpdater(ServiceControl services, ILogger<TunnelUpdater
             await StartTrayAsync(token);
             logger.LogInformation("Tunnel atualizado para {Version}; identidades e autorizacoes preservadas.", release.Version);
         }
-        catch
+        catch when (File.Exists(journal))
         {
             lease.Dispose();
             await RecoverAsync(backup, journal, CancellationToken.None);
