@@ -234,7 +234,8 @@ public sealed class TunnelUpdater(ServiceControl services, ILogger<TunnelUpdater
                 if (connection is not null) return;
             }
             catch (IOException) { }
-            await Task.Delay(500, deadline.Token);
+            catch (OperationCanceledException) when (!token.IsCancellationRequested) { }
+            await Task.Delay(500, token);
         }
         throw new IOException("Novo servico nao confirmou saude.");
     }

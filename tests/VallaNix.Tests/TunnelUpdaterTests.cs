@@ -1,3 +1,4 @@
+using System.Reflection;
 using static VallaNix.Tests.TestSupport;
 
 namespace VallaNix.Tests;
@@ -40,5 +41,15 @@ public class TunnelUpdaterTests
         File.WriteAllText(Path.Combine(backup, Agent), "old agent");
         TunnelUpdater.RestorePayload(backup, install);
         Assert.Equal("old agent", File.ReadAllText(Path.Combine(install, Agent)));
+    }
+
+    [Fact]
+    public async Task HealthWaitWithNoServiceAnsweringFailsAsUnhealthyNotAsCancelled()
+    {
+        var wait = typeof(TunnelUpdater).GetMethod("WaitHealthyAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+        var failure = await Assert.ThrowsAsync<IOException>(() => (Task)wait.Invoke(null, ["1.2.0", CancellationToken.None])!);
+
+        Assert.Equal("Novo servico nao confirmou saude.", failure.Message);
     }
 }
